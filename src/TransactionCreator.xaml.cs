@@ -1,0 +1,305 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Microsoft.WindowsAPICodePack.Dialogs;
+using Newtonsoft.Json;
+using System.Management;
+using System.Security.Principal;
+using System.Windows.Threading;
+using System.Security.Cryptography;
+using System.Windows.Controls;
+using System.Globalization;
+
+namespace QUARENEX
+{
+    /// <summary>
+    /// Interaction logic for TransactionCreator.xaml
+    /// </summary>
+    public partial class TransactionCreator : Window
+    {
+        private Dictionary<string, MonitoredFile> monitoredFiles = new Dictionary<string, MonitoredFile>();
+        private object fileParserLock = new object();
+
+        public TransactionCreator()
+        {
+            InitializeComponent();
+        }
+
+        private void OpenRecording_Click(object sender, RoutedEventArgs e)
+        {
+            lvEvents.Items.Clear();
+
+            // show dialog to select recording
+            using (var dialog = new CommonOpenFileDialog())
+            {
+                String FolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+
+                if (Directory.Exists(FolderPath + "\\Elraren\\UXM PC Agent\\"))
+                {
+                    FolderPath = FolderPath + "\\Elraren\\UXM PC Agent\\";
+                }
+                if (Directory.Exists(FolderPath + "RecordSessions"))
+                {
+                    FolderPath = FolderPath + "RecordSessions";
+                }
+
+                dialog.Title = "Select recording directory";
+                dialog.IsFolderPicker = true;
+
+                dialog.InitialDirectory = FolderPath;
+
+                if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
+                {
+                    string path = Path.GetDirectoryName(dialog.FileName);
+
+                    ProcessRecordingFolder(path);
+                }
+            }
+
+
+            lock (fileParserLock)
+            {
+                // loop through alll dict stream objects and reset position back to 0
+                foreach (KeyValuePair<string, MonitoredFile> item in monitoredFiles)
+                {
+                    item.Value.Position = 0;
+                    item.Value.LastLineRead = 0;
+                    MonitorLogFile(item.Value.FullPath);
+                }
+            }
+
+        }
+
+        private void ProcessRecordingFolder(string path)
+        {
+            // Just to make sure all files are "read in" for later sync
+
+            foreach (var fileforder in Directory.GetFiles(path))
+            {
+                if (fileforder.Contains(".log"))
+                {
+                    var monfile = new MonitoredFile();
+                    monfile.FullPath = fileforder;
+                    monfile.Filename = Path.GetFileName(fileforder);
+                    monfile.LastLineRead = 0;
+                    monfile.Position = 0;
+                    monfile.Content = "";
+
+                    monitoredFiles[fileforder] = monfile;
+
+
+
+                }
+            }
+
+
+            foreach (var directory in Directory.GetDirectories(path))
+            {
+                ProcessRecordingFolder(directory);
+
+            }
+        }
+
+
+        private void MonitorLogFile(string FullPath)
+        {
+
+            if (!FullPath.Contains("PCAgentUI")) return;
+
+            lock (fileParserLock)
+            {
+
+                MonitoredFile mon;
+                bool AddFile = false;
+
+                if (!monitoredFiles.TryGetValue(FullPath, out mon))
+                {
+                    // Setup and monitor files from the begining.
+                    // overkill but does not hurt
+                    mon = new MonitoredFile();
+                    mon.FullPath = FullPath;
+                    mon.Filename = Path.GetFileName(FullPath);
+                    mon.LastLineRead = 0;
+                    mon.Position = 0;
+                    mon.Content = "";
+
+                    AddFile = true;
+                }
+
+
+
+
+
+                for (int fileExistsRetry = 0; fileExistsRetry <= 100; fileExistsRetry++)
+                {
+                    // make sure the file exists before continuing
+                    if (File.Exists(FullPath))
+                    {
+                        break;
+                    }
+
+                    Thread.Sleep(10);
+                }
+
+
+
+                using (FileStream fs = new FileStream(FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+
+                    fs.Seek(mon.Position, SeekOrigin.Begin);
+
+                    using (StreamReader reader = new StreamReader(fs))
+                    {
+                        string line;
+
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            mon.LastLineRead++;
+
+                            mon.Content = mon.Content + line + "\r\n";
+
+                            // Match rule state changes
+                            if (line.Contains("new state:"))
+                            {
+                                if (line.Contains("StateMachine:") || line.Contains("StateMachineManager:"))
+                                {
+                                    // StateMachineManager: [Debug] TAC - "NEW TRANSACTION" Session ID: 878, RuleID: 20, Statemachine 'Recording2:new_transaction_rule', new state: 1 (new state), took: 1162 ms
+
+                                    Regex regex;
+                                    if (line.Contains(", took"))
+                                    {
+                                        regex = new Regex(@"RuleID: ([\d]*),.*Statemachine '(.*):(.*)', new state: [\d] \((.*)\), took: ([\d]*) ms");
+                                    }
+                                    else
+                                    {
+                                        regex = new Regex(@"RuleID: ([\d]*),.*Statemachine '(.*):(.*)', new state: [\d] \((.*)\)");
+                                    }
+
+                                    var matches = regex.Matches(line);
+
+                                    foreach (Match match in matches)
+                                    {
+                                        int rule_id = 0;
+                                        string state_machine;
+                                        string new_state;
+                                        int matching_time = 0;
+
+                                        state_machine = match.Groups[2].Value;
+                                        new_state = match.Groups[3].Value;
+
+                                        int.TryParse(match.Groups[1].Value, out rule_id);
+
+                                        // get date from line.
+                                        var timestamp_str = line.Substring(0, 23); // Get the first 23 characters
+
+                                        string new_state2 = match.Groups[4].Value;
+
+                                        if (match.Groups.Count >= 6) // the first group is the full match
+                                        {
+                                            int.TryParse(match.Groups[5].Value, out matching_time);
+                                        }
+
+                                        try
+                                        {
+                                            // Parse the string into a DateTime object
+                                            DateTime captured_at_dt = DateTime.ParseExact(timestamp_str, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                                        }
+                                        catch (FormatException)
+                                        {
+                                        }
+                                    }
+
+                                    continue;
+                                }
+                            }
+
+                            // Match all other events.
+                            if (!line.Contains("StateMachine: [Debug] MatchRules") && !line.Contains("RuleCondition: [Debug]"))
+                            {
+                                if (line.Contains("StateMachineManager: [Debug] {"))
+                                {
+                                    ParseJsonEvent(line.Substring(line.IndexOf(" {")));
+
+                                }
+
+
+                            }
+
+
+
+
+
+
+                        }
+
+                        mon.Position = fs.Position;
+
+
+                        reader.Close();
+
+
+                        if (AddFile)
+                        {
+                            monitoredFiles.Add(FullPath, mon);
+                        }
+                        return;
+
+                    }
+
+
+
+
+
+                }
+            }
+        }
+
+
+        private void ParseJsonEvent(string json)
+        {
+
+            try
+            {
+                Event evt = (Event)JsonConvert.DeserializeObject<Event>(json);
+
+
+                AddToEvents(evt);
+            }
+            catch (Exception)
+            {
+            }
+
+        }
+
+
+        private void AddToEvents(Event e)
+        {
+            try
+            {
+                lvEvents.Dispatcher.Invoke(() => {
+
+                    lvEvents.Items.Add(e);
+
+                });
+            }
+            catch (System.Threading.Tasks.TaskCanceledException)
+            {
+                // if task already canceled for some reason exclude this
+            }
+        }
+
+
+
+
+    }
+
+
+
+
+}
