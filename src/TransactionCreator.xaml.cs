@@ -33,8 +33,6 @@ namespace QUARENEX
 
         private void OpenRecording_Click(object sender, RoutedEventArgs e)
         {
-            lvEvents.Items.Clear();
-
             // show dialog to select recording
             using (var dialog = new CommonOpenFileDialog())
             {
@@ -56,12 +54,20 @@ namespace QUARENEX
 
                 if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
                 {
-                    string path = Path.GetDirectoryName(dialog.FileName);
-
-                    ProcessRecordingFolder(path);
+                    OpenRecording(dialog.FileName);
                 }
             }
+        }
 
+        /// <summary>
+        /// Reads the events of the recording in the folder.
+        /// </summary>
+        public void OpenRecording(string path)
+        {
+            lvEvents.Items.Clear();
+            monitoredFiles.Clear();
+
+            ProcessRecordingFolder(path);
 
             lock (fileParserLock)
             {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QUARENEX
+{
+    public partial class App : Application
+    {
+    }
+}
