@@ -25,6 +25,8 @@ namespace QUARENEX
     {
         private Dictionary<string, MonitoredFile> monitoredFiles = new Dictionary<string, MonitoredFile>();
         private object fileParserLock = new object();
+        private string profileFilesFolder = "";
+        private string selectedProfileFilename = "";
 
         public TransactionCreator()
         {
@@ -65,7 +67,9 @@ namespace QUARENEX
         public void OpenRecording(string path)
         {
             lvEvents.Items.Clear();
+            lvProfileRules.Items.Clear();
             monitoredFiles.Clear();
+            profileFilesFolder = path;
 
             ProcessRecordingFolder(path);
 
@@ -195,6 +199,7 @@ namespace QUARENEX
                                         string state_machine;
                                         string new_state;
                                         int matching_time = 0;
+                                        DateTime? captured_at_dt = null;
 
                                         state_machine = match.Groups[2].Value;
                                         new_state = match.Groups[3].Value;
@@ -214,11 +219,13 @@ namespace QUARENEX
                                         try
                                         {
                                             // Parse the string into a DateTime object
-                                            DateTime captured_at_dt = DateTime.ParseExact(timestamp_str, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                                            captured_at_dt = DateTime.ParseExact(timestamp_str, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                                         }
                                         catch (FormatException)
                                         {
                                         }
+
+                                        AddToList(lvProfileRules, new { Time = captured_at_dt, RuleId = rule_id, Profile = state_machine, Rule = new_state, NewState = new_state2, Took = matching_time });
                                     }
 
                                     continue;
@@ -275,7 +282,7 @@ namespace QUARENEX
                 Event evt = (Event)JsonConvert.DeserializeObject<Event>(json);
 
 
-                AddToEvents(evt);
+                AddToList(lvEvents, evt);
             }
             catch (Exception)
             {
@@ -284,13 +291,13 @@ namespace QUARENEX
         }
 
 
-        private void AddToEvents(Event e)
+        private void AddToList(ListView list, object item)
         {
             try
             {
-                lvEvents.Dispatcher.Invoke(() => {
+                list.Dispatcher.Invoke(() => {
 
-                    lvEvents.Items.Add(e);
+                    list.Items.Add(item);
 
                 });
             }
@@ -298,6 +305,21 @@ namespace QUARENEX
             {
                 // if task already canceled for some reason exclude this
             }
+        }
+
+        /// <summary>
+        /// Opens the event double-clicked as a start/stop rule, in the profiles folder that the last rule used.
+        /// </summary>
+        private void lvEvents_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            Event evt = lvEvents.SelectedItem as Event;
+            if (evt == null) return;
+
+            CreateXMLStartStopRule createRule = new CreateXMLStartStopRule();
+            createRule.CreateXMLStartStopRuleFromEvent(evt, profileFilesFolder, selectedProfileFilename);
+
+            profileFilesFolder = createRule.profileFilesFolder;
+            selectedProfileFilename = createRule.selectedProfileFilename;
         }
 
 
