@@ -236,7 +236,7 @@ namespace QUARENEX
                 var started = false;
                 try
                 {
-                    Process.Start(this.ClonedAgentPath);
+                    Process.Start(new ProcessStartInfo(this.ClonedAgentPath, "/recordsession") { WorkingDirectory = this.ClonedAgentDirectory });
                     started = true;
                 }
                 catch (System.Exception ex)
