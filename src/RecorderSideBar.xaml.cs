@@ -99,9 +99,6 @@ namespace QUARENEX
                         }
                         new FadingNotification { Message = "Your recording was compressed and stored to file:\n" + zipFilePath };
                     }
-                    // Show the main window 
-                    MainWindow mw = new MainWindow { };
-                    mw.Show();
                 }
                 catch (System.Exception ex)
                 {
@@ -109,6 +106,9 @@ namespace QUARENEX
                     Logger.LogError(ex, "Record side bar => Stop & Exit => Compress and store recording", true);
                 }
             }
+            // Show the main window, also when the user cancels or the compression fails
+            MainWindow mw = new MainWindow { };
+            mw.Show();
         }
         /// <summary>
         /// This method will create a Transaction profile from the cloned directory where the applications register the steps.         
