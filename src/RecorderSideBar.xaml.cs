@@ -312,23 +312,16 @@ namespace QUARENEX
                 {
                     top = r.Top;
                 }
-                // Check width
-                if (r.Left >= 0)
-                {
-                    if (r.Left + r.Width > width) width = r.Left + r.Width;
-                }
-                else
-                if (r.Width - r.Left > width) width = r.Width - r.Left;
+                // Check right positions
+                if (r.Left + r.Width > width) width = r.Left + r.Width;
 
-                // Check height
-                if (r.Top >= 0)
-                {
-                    if (r.Top + r.Height > height) height = r.Top + r.Height;
-                }
-                else
-                if (r.Height - r.Top > height) height = r.Height - r.Top;
+                // Check bottom positions
+                if (r.Top + r.Height > height) height = r.Top + r.Height;
 
             }
+            // The desktop spans from the left-most to the right-most edge, and from the top-most to the bottom-most one
+            width -= left;
+            height -= top;
             // let's save the screenshot to log 
             var fileName = Path.Combine(this.ScreenshotsPath, DateTime.UtcNow.ToString("yyyyMMdd_HHmmss") + ".png");
             try
