@@ -111,7 +111,7 @@ namespace QUARENEX
             try
             {
 
-                var profile = XDocument.Load(new System.IO.MemoryStream(System.Text.ASCIIEncoding.UTF8.GetBytes(System.IO.File.ReadAllText(fileName))))
+                var profile = XDocument.Load(new System.IO.MemoryStream(Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(fileName))))
                     .Descendants("View")
                     .Select(view => new Profile()
                         {
@@ -119,7 +119,7 @@ namespace QUARENEX
                             Name = view.Attribute("name").Value,
                             Monitor = new Monitor
                             {
-                                ProcesNames = view.Element("Monitor").Elements("processName")
+                                ProcessNames = view.Element("Monitor").Elements("processName")
                                 .Select(x => x.Attribute("value").Value).ToList()
                             },
                             LastStartId = view?.Elements("StateRuleGroups")
@@ -179,26 +179,26 @@ namespace QUARENEX
         private void BtnCreateToClipboard_Click(object sender, RoutedEventArgs e)
         {
             string ruleId = "0";
-            string selectedSate = "start";
+            string selectedState = "start";
             if (CbxState.SelectedItem != null)
             {
                 ComboBoxItem item = (ComboBoxItem)CbxState.SelectedItem;
-                selectedSate = item.Name;
+                selectedState = item.Name;
             }
 
             if (CbxProfiles.SelectedValue != null)
             {
                 Profile cbxProfile = CbxProfiles.SelectedValue as Profile;
-                if(selectedSate == "start")
+                if(selectedState == "start")
                 {
                     ruleId = (cbxProfile.LastStartId + 1).ToString();
                 }
 
-                if (selectedSate == "complete")
+                if (selectedState == "complete")
                 {
                     ruleId = (cbxProfile.LastCompleteId + 1).ToString();
                 }
-                if (selectedSate == "incomplete")
+                if (selectedState == "incomplete")
                 {
                     ruleId = (cbxProfile.LastIncompleteId + 1).ToString();
                 }
@@ -207,16 +207,16 @@ namespace QUARENEX
             }
             else
             {
-                if (selectedSate == "start")
+                if (selectedState == "start")
                 {
                     ruleId = "101";
                 }
 
-                if (selectedSate == "complete")
+                if (selectedState == "complete")
                 {
                     ruleId = "201";
                 }
-                if (selectedSate == "incomplete")
+                if (selectedState == "incomplete")
                 {
                     ruleId = "301";
                 }
@@ -262,26 +262,26 @@ namespace QUARENEX
         private void BtnAddToProfile_Click(object sender, RoutedEventArgs e)
         {
             string ruleId = "0";
-            string selectedSate = "start";
+            string selectedState = "start";
             if (CbxState.SelectedItem != null)
             {
                 ComboBoxItem item = (ComboBoxItem)CbxState.SelectedItem;
-                selectedSate = item.Name;
+                selectedState = item.Name;
             }
 
             if (CbxProfiles.SelectedValue != null)
             {
                 Profile cbxProfile = CbxProfiles.SelectedValue as Profile;
-                if (selectedSate == "start")
+                if (selectedState == "start")
                 {
                     ruleId = (cbxProfile.LastStartId + 1).ToString();
                 }
 
-                if (selectedSate == "complete")
+                if (selectedState == "complete")
                 {
                     ruleId = (cbxProfile.LastCompleteId + 1).ToString();
                 }
-                if (selectedSate == "incomplete")
+                if (selectedState == "incomplete")
                 {
                     ruleId = (cbxProfile.LastIncompleteId + 1).ToString();
                 }
@@ -290,16 +290,16 @@ namespace QUARENEX
             }
             else
             {
-                if (selectedSate == "start")
+                if (selectedState == "start")
                 {
                     ruleId = "101";
                 }
 
-                if (selectedSate == "complete")
+                if (selectedState == "complete")
                 {
                     ruleId = "201";
                 }
-                if (selectedSate == "incomplete")
+                if (selectedState == "incomplete")
                 {
                     ruleId = "301";
                 }
@@ -313,22 +313,22 @@ namespace QUARENEX
 
                     try
                     {
-                        XDocument xml = XDocument.Load(new System.IO.MemoryStream(System.Text.ASCIIEncoding.UTF8.GetBytes(System.IO.File.ReadAllText(cbxProfile.FullFilename))));
-                        XElement selectedView = xml.XPathSelectElement("//View/StateRuleGroups");
-                        if (selectedView != null)
+                        XDocument xml = XDocument.Load(new System.IO.MemoryStream(Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(cbxProfile.FullFilename))));
+                        XElement stateRuleGroups = xml.XPathSelectElement("//View/StateRuleGroups");
+                        if (stateRuleGroups != null)
                         {
 
                             // Find StateRuleGroup
-                            XElement stateRuleGroup = selectedView.Elements("StateRuleGroup")
+                            XElement stateRuleGroup = stateRuleGroups.Elements("StateRuleGroup")
                             .DefaultIfEmpty()
-                            .Where(srg => srg?.Attribute("to")?.Value == selectedSate)
+                            .Where(srg => srg?.Attribute("to")?.Value == selectedState)
                             .DefaultIfEmpty()
                             .First();
 
                             if (stateRuleGroup == null)
                             {
-                                stateRuleGroup = new XElement("StateRuleGroup", new XAttribute("to", selectedSate));
-                                selectedView.Add(stateRuleGroup);
+                                stateRuleGroup = new XElement("StateRuleGroup", new XAttribute("to", selectedState));
+                                stateRuleGroups.Add(stateRuleGroup);
 
                             }
 
@@ -371,16 +371,16 @@ namespace QUARENEX
                             var fixedContent = System.IO.File.ReadAllText(cbxProfile.FullFilename).Replace("'", "&#39;").Replace("Ä", "&#196;").Replace("ä", "&#228;").Replace("Ö", "&#214;").Replace("ö", "&#246;").Replace("Ü", "&#220;").Replace("ü", "&#252;");
                             System.IO.File.WriteAllText(cbxProfile.FullFilename, fixedContent);
                             MessageBox.Show("New rule with id " + ruleId + " was added to " + System.IO.Path.GetFileName(cbxProfile.FullFilename));
-                            if (selectedSate == "start")
+                            if (selectedState == "start")
                             {
                                 cbxProfile.LastStartId += 1;
                             }
 
-                            if (selectedSate == "complete")
+                            if (selectedState == "complete")
                             {
                                 cbxProfile.LastCompleteId += 1;
                             }
-                            if (selectedSate == "incomplete")
+                            if (selectedState == "incomplete")
                             {
                                 cbxProfile.LastIncompleteId += 1;
                             }

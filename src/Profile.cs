@@ -17,6 +17,6 @@ namespace QUARENEX
 
     public class Monitor
     {
-        public List<string> ProcesNames { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 }
