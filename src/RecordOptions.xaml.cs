@@ -129,9 +129,7 @@ namespace QUARENEX
                                             if (ct.IsCancellationRequested)
                                                 return uniqueProcesses.ToList();
 
-                                            var childProcessId = (UInt32)childProc["ProcessId"];
                                             var childProcessName = (string)childProc["Caption"];
-                                            var commandline = (string)childProc["CommandLine"];
 
                                             if (!uniqueProcesses.Contains(childProcessName))
                                                 uniqueProcesses.Add(childProcessName);
@@ -194,19 +192,19 @@ namespace QUARENEX
                         // Filter selected
                         if (_cachedWindowedProcesses != null)
                         {
-                            var listprocssed = await _cachedWindowedProcesses;
-                            DataContext = new ObservableCollection<string>(listprocssed);  // Update UI, no busy need
+                            var listProcessed = await _cachedWindowedProcesses;
+                            DataContext = new ObservableCollection<string>(listProcessed);  // Update UI, no busy need
 
                         }
                         else
                         {
                             // load windows only list
 
-                            var listprocssed = await LoadProcessList(windowsOnly, _cts.Token);
-                            _cachedWindowedProcesses = Task.FromResult(listprocssed);
+                            var listProcessed = await LoadProcessList(windowsOnly, _cts.Token);
+                            _cachedWindowedProcesses = Task.FromResult(listProcessed);
 
                             // Update lisr
-                            DataContext = new ObservableCollection<string>(listprocssed);
+                            DataContext = new ObservableCollection<string>(listProcessed);
                         }
                     }
                     else
@@ -216,10 +214,10 @@ namespace QUARENEX
                         if (_cachedAllProcesses != null)
                         {
                             // Cached list
-                            var listprocssed = await _cachedAllProcesses;
+                            var listProcessed = await _cachedAllProcesses;
 
                             // Update UI  no busy need
-                            DataContext = new ObservableCollection<string>(listprocssed);
+                            DataContext = new ObservableCollection<string>(listProcessed);
                         }
                         else
                         {
@@ -345,7 +343,7 @@ namespace QUARENEX
             if (!VerifyAndCreateDirectory(Path.Combine(txtTempDir.Text, "TestApps"))) return;
 
 
-            //2. Modify and copy PCUIAgent.properties
+            //2. Modify and copy PCAgentUI.properties
             string ContentOfFile = string.Empty;
             string SourceFile = Path.Combine(@"..", "PCAgentUI.properties");
 
@@ -366,20 +364,20 @@ namespace QUARENEX
 
 
             // Set logging.loggers.root.level to debug
-            Regex regex1 = new Regex(@"^\s*logging.loggers.root.level\s*=\s*(?<level>\S+)\s*$", RegexOptions.Multiline);
+            Regex rootLevelRegex = new Regex(@"^\s*logging.loggers.root.level\s*=\s*(?<level>\S+)\s*$", RegexOptions.Multiline);
 
-            ContentOfFile = regex1.Replace(ContentOfFile, "logging.loggers.root.level = debug");
+            ContentOfFile = rootLevelRegex.Replace(ContentOfFile, "logging.loggers.root.level = debug");
 
             // Set logging.channels.file1.path to new folder
 
-            Regex regex2 = new Regex(@"^\s*logging.channels.file1.path\s*=\s*(?<path>.+)\s*$", RegexOptions.Multiline);
+            Regex filePathRegex = new Regex(@"^\s*logging.channels.file1.path\s*=\s*(?<path>.+)\s*$", RegexOptions.Multiline);
 
-            ContentOfFile = regex2.Replace(ContentOfFile, "logging.channels.file1.path = " + txtTempDir.Text.Replace("\\", "\\\\") + "\\\\Logs\\\\${application.name}_${system.sessionId}.log");
+            ContentOfFile = filePathRegex.Replace(ContentOfFile, "logging.channels.file1.path = " + txtTempDir.Text.Replace("\\", "\\\\") + "\\\\Logs\\\\${application.name}_${system.sessionId}.log");
 
             // Set logging.channels.file1.rotation size larger 
-            Regex regex3 = new Regex(@"^\s*logging.channels.file1.rotation\s*=\s*(?<size>\d+)\s*M\s*$", RegexOptions.Multiline);
+            Regex rotationRegex = new Regex(@"^\s*logging.channels.file1.rotation\s*=\s*(?<size>\d+)\s*M\s*$", RegexOptions.Multiline);
 
-            ContentOfFile = regex3.Replace(ContentOfFile, "logging.channels.file1.rotation = 20 M");
+            ContentOfFile = rotationRegex.Replace(ContentOfFile, "logging.channels.file1.rotation = 20 M");
 
 
             // Write file to new folder
@@ -407,45 +405,45 @@ namespace QUARENEX
 
             String CRLF = Environment.NewLine;
             String DisabledEvents = "";
-            String Dum = "";
+            String Separator = "";
 
             if ((bool)!ckbxObjectNameChange.IsChecked)
             {
                 DisabledEvents = "ObjectNameChange";
-                Dum = ",";
+                Separator = ",";
             }
 
             if ((bool)!ckbxObjectValueChange.IsChecked)
             {
-                DisabledEvents = DisabledEvents + Dum + "ObjectValueChange";
-                Dum = ",";
+                DisabledEvents = DisabledEvents + Separator + "ObjectValueChange";
+                Separator = ",";
             }
 
             if ((bool)!ckbxObjectFocus.IsChecked)
             {
-                DisabledEvents = DisabledEvents + Dum + "ObjectFocus";
+                DisabledEvents = DisabledEvents + Separator + "ObjectFocus";
             }
 
-            List<String> EventArray = new List<string>();
+            List<String> EnabledEvents = new List<string>();
 
             if ((bool)ckbxObjectLocationChange.IsChecked)
             {
-                EventArray.Add("objectlocationchange");
+                EnabledEvents.Add("objectlocationchange");
             }
 
             if ((bool)ckbxObjectStateChange.IsChecked)
             {
-                EventArray.Add("objectstatechange");
+                EnabledEvents.Add("objectstatechange");
             }
 
             String ProcessLines = "";
 
             foreach (String proc in lstProcesses.SelectedItems)
             {
-                ProcessLines += @"      <processName value=""" + proc + @""" limit=""processName"" disabled_events=""" + DisabledEvents + @""" enabled_events=""" + String.Join(",", EventArray.ToArray()) + @""" type=""WinHLLAPI"" />" + CRLF;
+                ProcessLines += @"      <processName value=""" + proc + @""" limit=""processName"" disabled_events=""" + DisabledEvents + @""" enabled_events=""" + String.Join(",", EnabledEvents) + @""" type=""WinHLLAPI"" />" + CRLF;
             }
 
-            String ProfileConent = @"<?xml version=""1.0"" encoding=""UTF-8"" standalone=""no""?>" + CRLF +
+            String ProfileContent = @"<?xml version=""1.0"" encoding=""UTF-8"" standalone=""no""?>" + CRLF +
                     @"  <View timeout=""180"" name=""Launch"" revision=""1"" debug=""false"" > " + CRLF +
                     @"    <Monitor>" + CRLF +
                     @"      <!-- limit not used when having multiple processNames -->" + CRLF +
@@ -453,19 +451,19 @@ namespace QUARENEX
                     @"    </Monitor>" + CRLF +
                     @"  </View>";
 
-            string DestinationFile2 = Path.Combine(ProfileFolder, "Dummy.xml");
+            string ProfileFile = Path.Combine(ProfileFolder, "Dummy.xml");
 
             try
             {
-                using (StreamWriter writer = new StreamWriter(DestinationFile2))
+                using (StreamWriter writer = new StreamWriter(ProfileFile))
                 {
-                    writer.Write(ProfileConent);
+                    writer.Write(ProfileContent);
                     writer.Close();
                 }
             }
             catch (Exception ex)
             {
-                Logger.LogError(ex, "Record options => Start Recording => Write profile: " + DestinationFile2, true);
+                Logger.LogError(ex, "Record options => Start Recording => Write profile: " + ProfileFile, true);
                 return;
             }
 
