@@ -90,18 +90,18 @@ namespace QUARENEX
         {
             // Just to make sure all files are "read in" for later sync
 
-            foreach (var fileforder in Directory.GetFiles(path))
+            foreach (var file in Directory.GetFiles(path))
             {
-                if (fileforder.Contains(".log"))
+                if (file.Contains(".log"))
                 {
                     var monfile = new MonitoredFile();
-                    monfile.FullPath = fileforder;
-                    monfile.Filename = Path.GetFileName(fileforder);
+                    monfile.FullPath = file;
+                    monfile.Filename = Path.GetFileName(file);
                     monfile.LastLineRead = 0;
                     monfile.Position = 0;
                     monfile.Content = "";
 
-                    monitoredFiles[fileforder] = monfile;
+                    monitoredFiles[file] = monfile;
 
 
 
@@ -197,19 +197,19 @@ namespace QUARENEX
                                     {
                                         int rule_id = 0;
                                         string state_machine;
-                                        string new_state;
+                                        string rule;
                                         int matching_time = 0;
                                         DateTime? captured_at_dt = null;
 
                                         state_machine = match.Groups[2].Value;
-                                        new_state = match.Groups[3].Value;
+                                        rule = match.Groups[3].Value;
 
                                         int.TryParse(match.Groups[1].Value, out rule_id);
 
                                         // get date from line.
                                         var timestamp_str = line.Substring(0, 23); // Get the first 23 characters
 
-                                        string new_state2 = match.Groups[4].Value;
+                                        string new_state = match.Groups[4].Value;
 
                                         if (match.Groups.Count >= 6) // the first group is the full match
                                         {
@@ -225,7 +225,7 @@ namespace QUARENEX
                                         {
                                         }
 
-                                        AddToList(lvProfileRules, new { Time = captured_at_dt, RuleId = rule_id, Profile = state_machine, Rule = new_state, NewState = new_state2, Took = matching_time });
+                                        AddToList(lvProfileRules, new { Time = captured_at_dt, RuleId = rule_id, Profile = state_machine, Rule = rule, NewState = new_state, Took = matching_time });
                                     }
 
                                     continue;
@@ -279,7 +279,7 @@ namespace QUARENEX
 
             try
             {
-                Event evt = (Event)JsonConvert.DeserializeObject<Event>(json);
+                Event evt = JsonConvert.DeserializeObject<Event>(json);
 
 
                 AddToList(lvEvents, evt);
