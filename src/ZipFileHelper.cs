@@ -16,18 +16,18 @@ namespace QUARENEX
                 throw new Exception("Source directory for zipping doesn't exit");
             }
 
-            FileSystemInfo fileSystemInfo = new DirectoryInfo(srcDir);
+            DirectoryInfo directoryInfo = new DirectoryInfo(srcDir);
 
-            ((DirectoryInfo)fileSystemInfo).GetFiles().ToList().ForEach(delegate (System.IO.FileInfo file)
+            directoryInfo.GetFiles().ToList().ForEach(delegate (System.IO.FileInfo file)
             {
                 if (excludeFileList == null || (from rule in excludeFileList
-                                                where rule.IsMatch(   file.Name)
+                                                where rule.IsMatch(file.Name)
                                                 select rule).Count() <= 0)
                 {
                     zipArchive.CreateEntryFromFile(file.FullName, string.IsNullOrEmpty(rootDir) ? file.Name : rootDir + "\\" + file.Name);
                 }
             });
-            ((DirectoryInfo)fileSystemInfo).GetDirectories().ToList().ForEach(delegate (DirectoryInfo directory)
+            directoryInfo.GetDirectories().ToList().ForEach(delegate (DirectoryInfo directory)
             {
                 if (excludeDirList == null || (from rule in excludeDirList
                                                where rule.IsMatch(directory.Name)
