@@ -10,23 +10,23 @@ namespace QUARENEX {
 
         public void Display(ImageSource source) {
             Rect wa = SystemParameters.WorkArea;
-            double w1 = source.Width + BorderThickness.Left + BorderThickness.Right +
+            double neededWidth = source.Width + BorderThickness.Left + BorderThickness.Right +
                 SystemParameters.VerticalScrollBarWidth + 15;
-            double h1 = source.Height + BorderThickness.Top + BorderThickness.Bottom +
+            double neededHeight = source.Height + BorderThickness.Top + BorderThickness.Bottom +
                 SystemParameters.HorizontalScrollBarHeight + SystemParameters.WindowCaptionHeight + 15;
-            double w2 = wa.Width - BorderThickness.Left - BorderThickness.Right - 40;
-            double h2 = wa.Height - BorderThickness.Top - BorderThickness.Bottom - 40;
-            if (w1 > w2 || h1 > h2) {
+            double availableWidth = wa.Width - BorderThickness.Left - BorderThickness.Right - 40;
+            double availableHeight = wa.Height - BorderThickness.Top - BorderThickness.Bottom - 40;
+            if (neededWidth > availableWidth || neededHeight > availableHeight) {
                 Left = 20;
                 Top = 20;
-                Width = w2;
-                Height = h2;
+                Width = availableWidth;
+                Height = availableHeight;
             }
             else {
-                Width = w1;
-                Height = h1;
-                Left = (wa.Width - w1) / 2;
-                Top = (wa.Height - h1) / 2;
+                Width = neededWidth;
+                Height = neededHeight;
+                Left = (wa.Width - neededWidth) / 2;
+                Top = (wa.Height - neededHeight) / 2;
             }
             image.Source = source;
             ShowDialog();
