@@ -30,7 +30,8 @@ namespace QUARENEX
             _fadeInAnimation.To = 1;
             _fadeInAnimation.Duration = TimeSpan.Parse("0:0:2");
 
-            _fadeOutAnimation = new DoubleAnimation();            _fadeOutAnimation.To = 0;
+            _fadeOutAnimation = new DoubleAnimation();
+            _fadeOutAnimation.To = 0;
             _fadeOutAnimation.Duration = TimeSpan.Parse("0:0:2");
 
             Loaded += FadingNotification_Loaded;

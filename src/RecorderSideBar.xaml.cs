@@ -145,7 +145,7 @@ namespace QUARENEX
                             }
                             catch (System.Exception ex)
                             {
-                                new FadingNotification { Message = "Cannot close existing UI Agent process: " + p.ProcessName }; ;
+                                new FadingNotification { Message = "Cannot close existing UI Agent process: " + p.ProcessName };
                                 Logger.LogError(ex, "Record side bar => Close => kill " + p.ProcessName, true);
                             }
                         }
@@ -153,7 +153,7 @@ namespace QUARENEX
                 }
                 catch (System.Exception ex)
                 {
-                    new FadingNotification { Message = "Cannot get UI Agent process" }; ;
+                    new FadingNotification { Message = "Cannot get UI Agent process" };
                     Logger.LogError(ex, "Record side bar => Close => Get processes by name \"PCAgentUI\"", true);
                 }
 
@@ -209,7 +209,7 @@ namespace QUARENEX
                             catch (System.Exception ex)
                             {
                                 killed = false;
-                                new FadingNotification { Message = "Cannot close existing UI Agent process: " + p.ProcessName }; ;
+                                new FadingNotification { Message = "Cannot close existing UI Agent process: " + p.ProcessName };
                                 Logger.LogError(ex, "Record side bar => Pause => kill " + p.ProcessName, true);
                             }
                         }
@@ -218,7 +218,7 @@ namespace QUARENEX
                 catch (System.Exception ex)
                 {
                     killed = false;
-                    new FadingNotification { Message = "Cannot get UI Agent process" }; ;
+                    new FadingNotification { Message = "Cannot get UI Agent process" };
                     Logger.LogError(ex, "Record side bar => Pause => Get processes by name \"PCAgentUI\"", true);
                 }
 
@@ -241,7 +241,7 @@ namespace QUARENEX
                 }
                 catch (System.Exception ex)
                 {
-                    new FadingNotification { Message = "Cannot start UI Agent process: " + this.ClonedAgentPath }; ;
+                    new FadingNotification { Message = "Cannot start UI Agent process: " + this.ClonedAgentPath };
                     Logger.LogError(ex, "Record side bar => Start " + this.ClonedAgentPath, true);
                 }
                 if (started)
@@ -281,7 +281,7 @@ namespace QUARENEX
                     }
                     catch (System.Exception ex)
                     {
-                        new FadingNotification { Message = "An error ocurred when adding the comment to\n" + this.CommentsLogPath }; ;
+                        new FadingNotification { Message = "An error ocurred when adding the comment to\n" + this.CommentsLogPath };
                         Logger.LogError(ex, "Record side bar => Add comment to " + this.CommentsLogPath, true);
                     }
                 }
@@ -385,7 +385,7 @@ namespace QUARENEX
                             catch (System.Exception ex)
                             {
                                 killed = false;
-                                new FadingNotification { Message = "Cannot close existing UI Agent process: " + p.ProcessName }; ;
+                                new FadingNotification { Message = "Cannot close existing UI Agent process: " + p.ProcessName };
                                 Logger.LogError(ex, "Record side bar => Inspect => kill " + p.ProcessName, true);
                             }
                         }
@@ -394,7 +394,7 @@ namespace QUARENEX
                 catch (System.Exception ex)
                 {
                     killed = false;
-                    new FadingNotification { Message = "Cannot get UI Agent process" }; ;
+                    new FadingNotification { Message = "Cannot get UI Agent process" };
                     Logger.LogError(ex, "Record side bar => Inspect => Get processes by name \"PCAgentUI\"", true);
                 }
 
